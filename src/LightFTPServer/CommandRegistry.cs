@@ -1,0 +1,6 @@
+using System.Collections;
+
+internal class CommandRegistry
+{
+	internal static Hashtable Commands;
+}
