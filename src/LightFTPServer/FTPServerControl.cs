@@ -196,6 +196,7 @@ namespace LightFTPServer
 
 						clientIP = PortParseIP (ip);
 						clientPort = PortParsePort (ip);
+						passive = false;
 
 						WriteControl ("200 Port command okay. " + clientIP + ":" + clientPort.ToString()); 
 
@@ -219,13 +220,13 @@ namespace LightFTPServer
 
 					case 5: // "LIST" 
 
-						ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', '\\'));
+						ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar));
 						WriteControl ("226 Listing completed."); 
 						break;
 
 					case 6: // "NLST" 
 
-						ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', '\\'));
+						ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar));
 						WriteControl ("226 Name list completed."); 
 						break;
 
@@ -350,7 +351,7 @@ namespace LightFTPServer
 				{
 					
 					Type type = client.GetType();
-					FieldInfo field = type.GetField("m_ClientSocket", BindingFlags.Instance | BindingFlags.NonPublic);
+					FieldInfo field = type.GetField("_clientSocket", BindingFlags.Instance | BindingFlags.NonPublic);
 					Socket socket = (System.Net.Sockets.Socket)field.GetValue(client);
 
 					if(socket.Connected)
@@ -364,7 +365,7 @@ namespace LightFTPServer
 			if (client != null && !writeGoodbye)
 			{
 				Type type = client.GetType();
-				FieldInfo field = type.GetField("m_ClientSocket", BindingFlags.Instance | BindingFlags.NonPublic);
+				FieldInfo field = type.GetField("_clientSocket", BindingFlags.Instance | BindingFlags.NonPublic);
 				Socket socket = (Socket)field.GetValue(client);
 				if(socket.Connected)
 					client.Close();			
@@ -404,14 +405,14 @@ namespace LightFTPServer
 		  	{
 				if (directory.IndexOf ("/") >= 0)
 				{
-		  			Directory.CreateDirectory (directory.Replace ("/", "\\"));
+		  			Directory.CreateDirectory (directory.Replace ('/', Path.DirectorySeparatorChar));
 		  			return true;
 		  		}
 		  	else
 		  		{
 
 		  			string dir = currentDirectory + "/" + directory;
-		  			Directory.CreateDirectory (dir.Replace ("/", "\\"));
+		  			Directory.CreateDirectory (dir.Replace ('/', Path.DirectorySeparatorChar));
 		  			return true;
 		  		}
 	        		}
@@ -435,13 +436,13 @@ namespace LightFTPServer
 		  	{
 				if (directory.IndexOf ("/") >= 0)
 				{
-		  			Directory.Delete (directory.Replace ("/", "\\"), true);
+		  			Directory.Delete (directory.Replace ('/', Path.DirectorySeparatorChar), true);
 		  			return true;
 		  		}
 		  		else
 				{
 		  			string dir = currentDirectory + "/" + directory;
-  					Directory.Delete (dir.Replace ("/", "\\"));
+  					Directory.Delete (dir.Replace ('/', Path.DirectorySeparatorChar));
 		  			return true;
 		  		}
 	        		}
@@ -463,13 +464,13 @@ namespace LightFTPServer
 		  	{
 				if (file.IndexOf ("/") >= 0)
 				{
-		  			File.Delete (file.Replace ("/", "\\"));
+		  			File.Delete (file.Replace ('/', Path.DirectorySeparatorChar));
 		  			return true;
 		  		}
 		  		else
 			  	{
 			  		string currentfile = currentDirectory + "/" + file;
-			  		currentfile = currentfile.Replace ("/","\\");
+			  		currentfile = currentfile.Replace ('/', Path.DirectorySeparatorChar);
    					File.Delete (currentfile);
 		  			return true;
 		  		}
@@ -495,7 +496,7 @@ namespace LightFTPServer
 				if (!AllowAccessToDirectory (file.Substring (0, file.LastIndexOf ("/"))))
 					return false;
 			  	
-		  		file = file.Replace ("/", "\\");
+		  		file = file.Replace ('/', Path.DirectorySeparatorChar);
 
 		  		if (fileType == FtpType.Binary || fileType == FtpType.Image)
 		  		{
@@ -547,12 +548,12 @@ namespace LightFTPServer
 					if (!AllowAccessToDirectory (file.Substring (0, file.LastIndexOf ("/"))))
 						return false;
 						
-					fileToSend = file.Replace ('/', '\\');
+					fileToSend = file.Replace ('/', Path.DirectorySeparatorChar);
 				}
 				else if (currentDirectory[currentDirectory.Length - 1] == '/')
-					fileToSend = currentDirectory.Replace ('/', '\\') + file;
+					fileToSend = currentDirectory.Replace ('/', Path.DirectorySeparatorChar) + file;
 				else
-					fileToSend = currentDirectory.Replace('/','\\') + '\\' + file;
+					fileToSend = currentDirectory.Replace('/',Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + file;
 
 				if (File.Exists (fileToSend))
 				{
@@ -639,7 +640,7 @@ namespace LightFTPServer
 
 			try
 			{
-				DirectoryInfo directory = new DirectoryInfo (absoluteDirectory.Replace ("/", "\\"));
+				DirectoryInfo directory = new DirectoryInfo (absoluteDirectory.Replace ('/', Path.DirectorySeparatorChar));
 				if (directory.Exists)
 				{
 					currentDirectory = absoluteDirectory;
@@ -711,7 +712,7 @@ namespace LightFTPServer
 					if (pathToChangeTo.IndexOf ("//") >= 0)
 						pathToChangeTo = pathToChangeTo.Replace ("//", "/");
 						
-					DirectoryInfo directoryToChange = new DirectoryInfo (pathToChangeTo.Replace ("/", "\\"));
+					DirectoryInfo directoryToChange = new DirectoryInfo (pathToChangeTo.Replace ('/', Path.DirectorySeparatorChar));
 					if (directoryToChange.Exists)			
 					{
 						currentDirectory = pathToChangeTo;
