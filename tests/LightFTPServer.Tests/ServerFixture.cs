@@ -46,7 +46,7 @@ namespace LightFTPServer.Tests
 	}
 
 	// One Listener on a free port, serving the users of a config.xml written into the working directory.
-	public class ServerFixture
+	public class ServerFixture : IDisposable
 	{
 		public readonly string Home;
 		public readonly RecordingLog Log = new RecordingLog ();
@@ -93,6 +93,11 @@ namespace LightFTPServer.Tests
 		public string Folder (string name)
 		{
 			return Directory.CreateDirectory (Path.Combine (Home, name)).FullName;
+		}
+
+		public void Dispose ()
+		{
+			Directory.Delete (Home, true);
 		}
 	}
 }

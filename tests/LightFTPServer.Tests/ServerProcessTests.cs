@@ -30,6 +30,7 @@ namespace LightFTPServer.Tests
 				server.Kill (true);
 			server.WaitForExit ();
 			string output = server.StandardOutput.ReadToEnd ();
+			Directory.Delete (server.StartInfo.WorkingDirectory, true);
 			server.Dispose ();
 			return output;
 		}
