@@ -470,7 +470,7 @@ namespace LightFTPServer
 		  		else
 			  	{
 			  		string currentfile = currentDirectory + "/" + file;
-			  		currentfile = currentfile.Replace ('/', Path.DirectorySeparatorChar);
+			  		currentfile = currentfile.Replace ('/',Path.DirectorySeparatorChar);
    					File.Delete (currentfile);
 		  			return true;
 		  		}
