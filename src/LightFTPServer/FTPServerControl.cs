@@ -132,7 +132,7 @@ namespace LightFTPServer
 			}
 
 			controlString = ReadControl();
-			while (controlString.ToUpper().IndexOf("QUIT") < 0 && controlString.Length != 0)
+			while (controlString.ToUpper().IndexOf("QUIT") != 0 && controlString.Length != 0)
 			{
 				string command, parameters;
 				if (controlString.IndexOf(" ") > 0)
@@ -194,6 +194,12 @@ namespace LightFTPServer
 
 						ip = ip.Replace (',', '.');
 
+						if (PortParseIP (ip) != ((IPEndPoint) client.Client.RemoteEndPoint).Address.ToString ())
+						{
+							WriteControl ("550 Invalid arguments.");
+							break;
+						}
+
 						clientIP = PortParseIP (ip);
 						clientPort = PortParsePort (ip);
 						passive = false;
@@ -220,26 +226,33 @@ namespace LightFTPServer
 
 					case 5: // "LIST" 
 
-						ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar));
-						WriteControl ("226 Listing completed."); 
+						if (ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar)))
+							WriteControl ("226 Listing completed."); 
+						else
+							WriteControl ("425 Can't open data connection.");
 						break;
 
 					case 6: // "NLST" 
 
-						ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar));
-						WriteControl ("226 Name list completed."); 
+						if (ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar)))
+							WriteControl ("226 Name list completed."); 
+						else
+							WriteControl ("425 Can't open data connection.");
 						break;
 
 					case 7: // "PASV" 
 
 						bool successfulAttach = false;
+						int port = 0;
 
 						while (!successfulAttach)
 						{
 							try
 							{
-								Interlocked.Increment (ref passivePort);
-								passiveSocket = new TcpListener (Dns.GetHostByName (Dns.GetHostName ()).AddressList[0], passivePort);
+								port = Interlocked.Increment (ref passivePort);
+								if (port > 65535)
+									Interlocked.CompareExchange (ref passivePort, 3500, port);
+								passiveSocket = new TcpListener (Dns.GetHostByName (Dns.GetHostName ()).AddressList[0], port);
 								passive = true;
 								passiveSocket.Start ();
 								successfulAttach = true;
@@ -249,13 +262,13 @@ namespace LightFTPServer
 						#pragma warning restore 168
 							{
 								logOutput.DebugWriteLine (e.Message);
-								logOutput.WriteLine ("Could not attach passive socket to port \"" + passivePort);
+								logOutput.WriteLine ("Could not attach passive socket to port \"" + port);
 								successfulAttach = false;
 								Interlocked.Increment (ref passivePort);
 							}
 						}
 
-						WriteControl ("227 Entering Passive Mode (" + GetPasvConnectionString (Dns.GetHostByName (Dns.GetHostName ()).AddressList[0].ToString (),passivePort) + ")"); 
+						WriteControl ("227 Entering Passive Mode (" + GetPasvConnectionString (Dns.GetHostByName (Dns.GetHostName ()).AddressList[0].ToString (),port) + ")"); 
 						break;
 
 					case 8: // "CWD" 
@@ -458,7 +471,7 @@ namespace LightFTPServer
 		private bool DeleteFile (string file)
 		{
 			if (file.IndexOf ("/") >= 0 || file.IndexOf ("..") >= 0)
-			if (!AllowAccessToDirectory (file.Substring (0, file.LastIndexOf ("/"))))
+			if (!AllowAccessToDirectory (file.Substring (0, file.LastIndexOf ("/") + 1)))
 					return false;
 		  	try
 		  	{
@@ -488,8 +501,14 @@ namespace LightFTPServer
 		{
 			Socket data = GetClientConnection ();
 
+			if (data == null)
+				return false;
+
 		  	try
 		  	{
+				if (file.IndexOf ("/") < 0 && file != Path.GetFileName (file))
+					return false;
+
 				if (file.IndexOf ("/") < 0)
 					file = currentDirectory + "/" + file;
 
@@ -550,6 +569,8 @@ namespace LightFTPServer
 						
 					fileToSend = file.Replace ('/', Path.DirectorySeparatorChar);
 				}
+				else if (file != Path.GetFileName (file))
+					return false;
 				else if (currentDirectory[currentDirectory.Length - 1] == '/')
 					fileToSend = currentDirectory.Replace ('/', Path.DirectorySeparatorChar) + file;
 				else
@@ -615,6 +636,9 @@ namespace LightFTPServer
 
 				string beginningPath = pathToCheck.Substring (0, clientAuthenticationToken.HomeDirectory.Length);
 				if (beginningPath != clientAuthenticationToken.HomeDirectory)
+					return false;
+
+				if (pathToCheck.Length > beginningPath.Length && pathToCheck[beginningPath.Length] != '/' && !beginningPath.EndsWith ("/"))
 					return false;
 
         		}
@@ -705,6 +729,9 @@ namespace LightFTPServer
 			        	string beginningPath = pathToChangeTo.Substring (0, clientAuthenticationToken.HomeDirectory.Length);
 			        	if (beginningPath != clientAuthenticationToken.HomeDirectory)
 				        	return false;
+
+				if (pathToChangeTo.Length > beginningPath.Length && pathToChangeTo[beginningPath.Length] != '/' && !beginningPath.EndsWith ("/"))
+					return false;
 		        }
 
 		        try
@@ -731,15 +758,18 @@ namespace LightFTPServer
         }
 
 
-		private void ListDirectory (string hostname, int port, string directory)
+		private bool ListDirectory (string hostname, int port, string directory)
 		{
 			DirectoryInfo currentDir = new DirectoryInfo (directory);
 			Socket data = GetClientConnection ();
+
+			if (data == null)
+				return false;
             	
 			foreach (DirectoryInfo dirInfo in currentDir.GetDirectories ())
 			{
 				string modificationDate, fileName;
-				modificationDate = Convert.ToDateTime (dirInfo.CreationTime.ToString ()).ToString ("MMM dd hh:mm");
+				modificationDate = Convert.ToDateTime (dirInfo.CreationTime.ToString ()).ToString ("MMM dd HH:mm");
 				fileName = dirInfo.Name;
                     
 				data.Send (Encoding.Default.GetBytes ("drwxrwxrwx 2 nobody nobody 0 " + modificationDate + " " + fileName + "\r\n"));
@@ -748,13 +778,14 @@ namespace LightFTPServer
 			foreach (FileInfo fileInfo in currentDir.GetFiles())
 			{
 				string modificationDate, fileSize, fileName;
-				modificationDate = Convert.ToDateTime (fileInfo.CreationTime.ToString ()).ToString ("MMM dd hh:mm");
+				modificationDate = Convert.ToDateTime (fileInfo.CreationTime.ToString ()).ToString ("MMM dd HH:mm");
 				fileSize = Convert.ToString (fileInfo.Length);
 				fileName = fileInfo.Name;
 
 				data.Send (Encoding.Default.GetBytes ("-rwxrwxrwx 1 nobody nobody " + fileSize + " " + modificationDate + " " + fileName + "\r\n"));				
 			}
 			data.Shutdown (SocketShutdown.Both);
+			return true;
 		}
 
 		private Socket GetClientConnection ()
@@ -770,7 +801,17 @@ namespace LightFTPServer
 			{
 				WriteControl ("150 Opening data connection.");
 				data = new	Socket (AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				data.Connect (new IPEndPoint (IPAddress.Parse (clientIP), clientPort));
+				try
+				{
+					data.Connect (new IPEndPoint (IPAddress.Parse (clientIP), clientPort));
+				}
+			#pragma warning disable 168
+				catch (Exception e)
+			#pragma warning restore 168
+				{
+					logOutput.DebugWriteLine (e.Message);
+					return null;
+				}
 			}
 
 			return data;
@@ -874,7 +915,8 @@ namespace LightFTPServer
 					while (s.IndexOf('\n') < 0 && s[0] != 0)
 					{
 						data = new byte[64];
-						client.GetStream().Read (data, 0, data.Length);
+						if (client.GetStream().Read (data, 0, data.Length) == 0)
+							return "";
 						s = s + System.Text.Encoding.ASCII.GetString (data);
 					}
 

@@ -1,7 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace LightFTPServer.Tests
@@ -46,22 +51,34 @@ namespace LightFTPServer.Tests
 		{
 			string home = server.Home;
 			Directory.CreateDirectory (server.Folder ("nav") + "/sub");
+			Directory.CreateDirectory (home + "sibling");
 
-			using (FtpClient ftp = server.LoggedIn ("bob", home))
+			try
 			{
-				Assert.Equal ("250 \"" + home + "/nav\" is new cwd.", ftp.Send ("CWD nav"));
-				Assert.Equal ("250 \"" + home + "/nav/sub\" is new cwd.", ftp.Send ("CWD " + home + "/nav/sub"));
-				Assert.Equal ("250 \"" + home + "/nav\" is new cwd.", ftp.Send ("CWD .."));
-				Assert.Equal ("250 \"" + home + "\" is new cwd.", ftp.Send ("CDUP"));
-				Assert.StartsWith ("550 ", ftp.Send ("CDUP"));
-				Assert.StartsWith ("550 ", ftp.Send ("CWD " + Path.GetDirectoryName (home)));
-				Assert.StartsWith ("550 ", ftp.Send ("CWD missing"));
-				ftp.Send ("CWD nav");
-				Assert.Equal ("250 \"" + home + "\" is new cwd.", ftp.Send ("CWD /"));
-			}
+				using (FtpClient ftp = server.LoggedIn ("bob", home))
+				{
+					Assert.Equal ("250 \"" + home + "/nav\" is new cwd.", ftp.Send ("CWD nav"));
+					Assert.Equal ("250 \"" + home + "/nav/sub\" is new cwd.", ftp.Send ("CWD " + home + "/nav/sub"));
+					Assert.Equal ("250 \"" + home + "/nav\" is new cwd.", ftp.Send ("CWD .."));
+					Assert.Equal ("250 \"" + home + "\" is new cwd.", ftp.Send ("CDUP"));
+					Assert.StartsWith ("550 ", ftp.Send ("CDUP"));
+					Assert.StartsWith ("550 ", ftp.Send ("CWD " + Path.GetDirectoryName (home)));
+					Assert.StartsWith ("550 ", ftp.Send ("CWD " + home + "sibling"));
+					Assert.StartsWith ("521 ", ftp.Send ("MKD " + home + "sibling/made"));
+					Assert.StartsWith ("550 ", ftp.Send ("CWD missing"));
+					ftp.Send ("CWD nav");
+					Assert.Equal ("250 \"" + home + "\" is new cwd.", ftp.Send ("CWD /"));
+				}
 
-			using (FtpClient ftp = server.LoggedIn ("alice", home))
-				Assert.Equal ("250 \"/\" is new cwd.", ftp.Send ("CWD /"));
+				using (FtpClient ftp = server.LoggedIn ("alice", home))
+					Assert.Equal ("250 \"/\" is new cwd.", ftp.Send ("CWD /"));
+
+				Assert.False (Directory.Exists (home + "sibling/made"));
+			}
+			finally
+			{
+				Directory.Delete (home + "sibling", true);
+			}
 		}
 
 		[Fact]
@@ -70,6 +87,7 @@ namespace LightFTPServer.Tests
 			string folder = server.Folder ("list");
 			Directory.CreateDirectory (folder + "/sub");
 			File.WriteAllText (folder + "/file.txt", "12345");
+			File.SetCreationTime (folder + "/file.txt", new DateTime (2020, 1, 2, 15, 4, 0));
 
 			using (FtpClient ftp = server.LoggedIn ("alice", folder))
 			{
@@ -79,7 +97,7 @@ namespace LightFTPServer.Tests
 					Assert.StartsWith ("226 ", ftp.Read ());
 					Assert.Equal (2, lines.Length);
 					Assert.Matches ("^drwxrwxrwx .* sub$", lines[0]);
-					Assert.Matches ("^-rwxrwxrwx 1 nobody nobody 5 .* file\\.txt$", lines[1]);
+					Assert.Matches ("^-rwxrwxrwx 1 nobody nobody 5 Jan 02 15:04 file\\.txt$", lines[1]);
 				}
 			}
 		}
@@ -123,15 +141,38 @@ namespace LightFTPServer.Tests
 		}
 
 		[Fact]
+		public void DataCommandsWithoutADataConnectionFailAndKeepTheFile ()
+		{
+			string folder = server.Folder ("nodata");
+			File.WriteAllText (folder + "/file.txt", "kept");
+
+			using (FtpClient ftp = server.LoggedIn ("alice", folder))
+			{
+				Assert.StartsWith ("150 ", ftp.Send ("LIST"));
+				Assert.StartsWith ("425 ", ftp.Read ());
+				Assert.StartsWith ("150 ", ftp.Send ("STOR file.txt"));
+				Assert.StartsWith ("550 ", ftp.Read ());
+				Assert.StartsWith ("200 ", ftp.Send ("NOOP"));
+			}
+
+			Assert.Equal ("kept", File.ReadAllText (folder + "/file.txt"));
+		}
+
+		[Fact]
 		public void DeleRemovesAFile ()
 		{
 			string folder = server.Folder ("dele");
 			File.WriteAllText (folder + "/file.txt", "x");
+			File.WriteAllText (folder + "/x..y", "x");
 
 			using (FtpClient ftp = server.LoggedIn ("alice", folder))
+			{
 				Assert.Equal ("250 Deleted.", ftp.Send ("DELE file.txt"));
+				Assert.Equal ("250 Deleted.", ftp.Send ("DELE x..y"));
+			}
 
 			Assert.False (File.Exists (folder + "/file.txt"));
+			Assert.False (File.Exists (folder + "/x..y"));
 		}
 
 		[Fact]
@@ -152,9 +193,19 @@ namespace LightFTPServer.Tests
 		public void QuitClosesTheSessionAndTheServerGoesOn ()
 		{
 			using (FtpClient ftp = server.LoggedIn ("alice", server.Home))
+			{
+				Assert.StartsWith ("550 ", ftp.Send ("CWD quitting"));
 				Assert.Equal ("221 Goodbye!", ftp.Send ("QUIT"));
+			}
 
 			Assert.True (server.Log.WaitFor ("Connection closed."));
+
+			using (FtpClient ftp = server.LoggedIn ("alice", server.Home))
+			{
+				ftp.Control.GetStream ().Write (Encoding.ASCII.GetBytes ("NOOP"));
+				ftp.Control.Client.Shutdown (SocketShutdown.Send);
+				Assert.Equal ("221 Goodbye!", ftp.Read ());
+			}
 
 			using (FtpClient ftp = server.Connect ())
 				Assert.Equal ("230 Logged in.", ftp.Login ("alice", "secret"));
@@ -194,6 +245,7 @@ namespace LightFTPServer.Tests
 				try
 				{
 					Assert.StartsWith ("550 ", ftp.Send ("PORT 1,2,3"));
+					Assert.StartsWith ("550 ", ftp.Send ("PORT 10,1,2,3," + (port / 256) + "," + (port % 256)));
 					Assert.StartsWith ("200 ", ftp.Send ("PORT " + address.ToString ().Replace ('.', ',') + "," + (port / 256) + "," + (port % 256)));
 					Assert.StartsWith ("150 ", ftp.Send ("RETR file.txt"));
 
@@ -207,6 +259,33 @@ namespace LightFTPServer.Tests
 					dataPort.Stop ();
 				}
 			}
+		}
+
+		[Fact]
+		public void PasvGivesEachRequestAPortOfItsOwnAndStartsOverAfterTheLast ()
+		{
+			FtpClient[] clients = { server.LoggedIn ("alice", server.Home), server.LoggedIn ("alice", server.Home) };
+			List<string>[] replies = { new List<string> (), new List<string> () };
+
+			Thread[] sessions = new Thread[2];
+			for (int i = 0; i < 2; i++)
+			{
+				FtpClient ftp = clients[i];
+				List<string> sent = replies[i];
+				sessions[i] = new Thread (() => { for (int n = 0; n < 100; n++) sent.Add (ftp.Send ("PASV")); });
+				sessions[i].Start ();
+			}
+
+			foreach (Thread session in sessions)
+				session.Join ();
+
+			Assert.Equal (200, new HashSet<string> (replies[0].Concat (replies[1])).Count);
+
+			typeof (FTPServerControl).GetField ("passivePort", BindingFlags.NonPublic | BindingFlags.Static).SetValue (null, 65535);
+			Assert.StartsWith ("227 ", clients[0].Send ("PASV"));
+
+			foreach (FtpClient ftp in clients)
+				ftp.Dispose ();
 		}
 	}
 }
