@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -7,8 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Reflection;
 using LightFTPServerLogInterface;
-
-using System.Runtime.CompilerServices;
 
 namespace LightFTPServer
 {
@@ -91,28 +88,6 @@ namespace LightFTPServer
 			//Message exchanged according to RFC 959
 			// SYST, PORT, TYPE, LIST, PASV, RETR, STOR
 
-			if (CommandRegistry.Commands == null)	// word to value mapping lets us use the switch statements
-			{
-				Hashtable hashtable = new Hashtable (32, 0.5f);
-				hashtable.Add ("SYST",   0);
-				hashtable.Add ("PWD",    1);
-				hashtable.Add ("NOOP",   2);
-				hashtable.Add ("PORT",   3);
-				hashtable.Add ("TYPE",   4);
-				hashtable.Add ("LIST",   5);
-				hashtable.Add ("NLST",   6);
-				hashtable.Add ("PASV",   7);
-				hashtable.Add ("CWD",    8);
-				hashtable.Add ("CDUP",   9);
-				hashtable.Add ("RETR",   10);
-				hashtable.Add ("STOR",   11);
-				hashtable.Add ("DELE",   12);
-				hashtable.Add ("RMD",    13);
-				hashtable.Add ("MKD",    14);
-
-				CommandRegistry.Commands = hashtable;
-			}
-
 			string controlString;
 			string serverIP = Dns.GetHostByName (Dns.GetHostName ()).AddressList[0].ToString ();
 			string ftpReady = "220 " + serverIP + " C# LightFTP Server ready.";
@@ -146,41 +121,25 @@ namespace LightFTPServer
 					parameters = null;
 				}
 
-				// string message mapping (from string to integer)
-				// allows for switch statement
-				
-				string commandUpper = command.ToUpper();
-				object o = commandUpper;
-				
-				if (o != null)
-					o = CommandRegistry.Commands[o];
-
-				if (o == null)
+				switch (command)
 				{
-					WriteControl ("502 " + command + " not implemented.");
-					logOutput.DebugWriteLine ("502 command not implemented: " + command);
-				}
-				else
-				{
-					switch ((int) o)
-					{
 
-					case 0: // "SYST" 
+					case "SYST":
 
 						WriteControl ("215 Windows_NT");
 						break;
 
-					case 1: // "PWD" 
+					case "PWD":
 
 						WriteControl("257 \"" + currentDirectory + "\" is cwd.");
 						break;
 
-					case 2: // "NOOP" 
+					case "NOOP":
 
 						WriteControl("200 NOOP okay.");
 						break;
 
-					case 3: // "PORT" 
+					case "PORT":
 
 						string [] temp = controlString.Split (',');
 
@@ -208,7 +167,7 @@ namespace LightFTPServer
 
 						break;
 
-					case 4: // "TYPE" 
+					case "TYPE":
 
 						if (controlString.IndexOf("A") > 0)
 							type = FtpType.Ascii;
@@ -224,7 +183,7 @@ namespace LightFTPServer
 						break;
 
 
-					case 5: // "LIST" 
+					case "LIST":
 
 						if (ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar)))
 							WriteControl ("226 Listing completed."); 
@@ -232,7 +191,7 @@ namespace LightFTPServer
 							WriteControl ("425 Can't open data connection.");
 						break;
 
-					case 6: // "NLST" 
+					case "NLST":
 
 						if (ListDirectory (clientIP, clientPort, currentDirectory.Replace ('/', Path.DirectorySeparatorChar)))
 							WriteControl ("226 Name list completed."); 
@@ -240,7 +199,7 @@ namespace LightFTPServer
 							WriteControl ("425 Can't open data connection.");
 						break;
 
-					case 7: // "PASV" 
+					case "PASV":
 
 						bool successfulAttach = false;
 						int port = 0;
@@ -271,7 +230,7 @@ namespace LightFTPServer
 						WriteControl ("227 Entering Passive Mode (" + GetPasvConnectionString (Dns.GetHostByName (Dns.GetHostName ()).AddressList[0].ToString (),port) + ")"); 
 						break;
 
-					case 8: // "CWD" 
+					case "CWD":
 						if (parameters != null && ChangeDirectoryCwd (parameters))
 						{
 							WriteControl ("250 \"" + currentDirectory + "\" is new cwd.");
@@ -280,7 +239,7 @@ namespace LightFTPServer
 							WriteControl ("550 No such directory");
 						break;
 
-					case 9: // "CDUP" 
+					case "CDUP":
 
 						if (ChangeDirectory (currentDirectory.Substring (0, currentDirectory.LastIndexOf ("/"))))
 						{
@@ -291,7 +250,7 @@ namespace LightFTPServer
 							
 						break;
 
-					case 10: // "RETR" 
+					case "RETR":
 
 						if (RetrieveFile (parameters, type))
 							WriteControl ("226 Transfer completed.");
@@ -300,7 +259,7 @@ namespace LightFTPServer
 							
 						break;
 
-					case 11: // "STOR" 
+					case "STOR":
 
 						if (UploadFile (parameters, type))
 							WriteControl ("226 Transfer completed.");
@@ -309,7 +268,7 @@ namespace LightFTPServer
 							
 						break;
 
-					case 12: // "DELE" 
+					case "DELE":
 
 						if (parameters != null && DeleteFile (parameters))
 							WriteControl ("250 Deleted.");
@@ -318,7 +277,7 @@ namespace LightFTPServer
 							
 						break;
 
-					case 13: // "RMD" 
+					case "RMD":
 
 						if (parameters != null && DeleteDirectory (parameters))
 							WriteControl ("250 Deleted.");
@@ -327,7 +286,7 @@ namespace LightFTPServer
 
 						break;
 
-					case 14: // "MKD" 
+					case "MKD":
 
 						if (parameters != null && CreateDirectory (parameters))
 							WriteControl ("257 \"" + parameters + "\" directory created.");
@@ -340,7 +299,6 @@ namespace LightFTPServer
 						WriteControl ("502 " + command + " not implemented.");
 						logOutput.DebugWriteLine ("502 command not implemented: " + command);
 						break;
-					}
 				}
 
 				controlString = ReadControl();

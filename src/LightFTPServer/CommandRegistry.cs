@@ -1,6 +1,0 @@
-using System.Collections;
-
-internal class CommandRegistry
-{
-	internal static Hashtable Commands;
-}
