@@ -209,7 +209,7 @@ namespace LightFTPServer
 							try
 							{
 								port = Interlocked.Increment (ref passivePort);
-								if (port > 65535)
+								if (port > IPEndPoint.MaxPort)
 									Interlocked.CompareExchange (ref passivePort, 3500, port);
 								passiveSocket = new TcpListener (Dns.GetHostByName (Dns.GetHostName ()).AddressList[0], port);
 								passive = true;
